@@ -105,9 +105,9 @@ namespace ATfile
                         break;
                 }
             }
-            // Only the "sa" command with input, output, size and header values counts as valid;
-            // every other command makes this return false.
-            if (IsInputFile && IsOutputFile && Mode == WorkMode.splitAndAppendLoad && IsAppendValue && IsSplitSize)
+            // Only the "sa" command with input, output, a non-zero size and header values counts as
+            // valid; every other command makes this return false.
+            if (IsInputFile && IsOutputFile && Mode == WorkMode.splitAndAppendLoad && IsAppendValue && IsSplitSize && SplitSize != 0)
             {
                 return true;
             }
@@ -209,7 +209,7 @@ namespace ATfile
 
             // The whole input is read into memory at once and the offsets below are cast to int,
             // so the input must fit in an int-sized array.
-            FileStream fs = new FileStream(p.InputFile, FileMode.Open);
+            using FileStream fs = new FileStream(p.InputFile, FileMode.Open);
             byte[] arr = new byte[fs.Length];
             fs.Read(arr, 0, (int)fs.Length);
 
@@ -217,7 +217,7 @@ namespace ATfile
             Int64 len = fs.Length;
             // Each full part takes SplitSize bytes from offset cnt * SplitSize; e.g. a 2500-byte
             // input with SplitSize 1024 gives parts 0 and 1 of 1024 bytes and a tail part 2 of 452
-            // bytes. A SplitSize of 0 never ends this loop.
+            // bytes.
             while (len >= p.SplitSize)
             {
                 // The part number is appended to the output name as text, so "out" becomes "out0",

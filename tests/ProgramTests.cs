@@ -25,6 +25,10 @@ namespace ATfile.Tests
                 psi.ArgumentList.Add(arg);
             }
             using Process process = Process.Start(psi);
+            if (!process.WaitForExit(10000))
+            {
+                process.Kill();
+            }
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return (process.ExitCode, output);
@@ -67,6 +71,7 @@ namespace ATfile.Tests
         [Theory]
         [InlineData("-c", "a", "0", "1", "-i", "in.bin", "-o", "out")]
         [InlineData("-c", "sa", "1024", "1", "-i", "in.bin")]
+        [InlineData("-c", "sa", "0", "1", "-i", "in.bin", "-o", "out")]
         public void OtherParametersAreRefused(params string[] args)
         {
             File.WriteAllBytes(Path.Combine(dir, "in.bin"), new byte[10]);
