@@ -130,7 +130,7 @@ namespace ATfile
                     // 44 without any error.
                     arr.Add((byte)int.Parse(item.Substring(1), System.Globalization.NumberStyles.HexNumber));
                 }
-                else if ((item.StartsWith("0x")))
+                else if (item.StartsWith("0x"))
                 {
                     arr.Add((byte)int.Parse(item.Substring(2), System.Globalization.NumberStyles.HexNumber));
                 }
